@@ -57,6 +57,7 @@ namespace EnovaConnectorLib
 
         public EnovaConnector()
         {
+            AppDomain.CurrentDomain.AssemblyResolve += resolve;
         }
 
         private Assembly resolve(object sender, ResolveEventArgs args)
@@ -970,9 +971,9 @@ namespace EnovaConnectorLib
                             }
                             if (!p.IsReadOnlyRabat() && !d.Definicja.CenaWartosc0)
                             {
-                                // The source discount is negated because enova365 treats a
-                                // negative value as a reduction.
-                                p.Rabat = new Soneta.Types.Percent(-1 * zz.Rabatproc);
+                                // The source discount, in percent, becomes a negative fraction
+                                // because enova365 treats a negative value as a reduction.
+                                p.Rabat = new Soneta.Types.Percent(zz.Rabatproc / -100);
                             }
 
                             if (!p.IsReadOnlyDefinicjaStawki())
