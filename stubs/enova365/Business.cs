@@ -89,20 +89,11 @@ namespace Soneta.Business
             return (T)m;
         }
 
-        internal OdbcCommand Command(string sql, params object[] args)
-        {
-            connection ??= Sql.Open(Login.Database.ConnectionString);
-            return Sql.Command(connection, tx, sql, args);
-        }
+        OdbcConnection Connection => connection ??= Sql.Open(Login.Database.ConnectionString);
 
-        internal object Scalar(string sql, params object[] args)
-        {
-            using (OdbcCommand c = Command(sql, args))
-            {
-                object v = c.ExecuteScalar();
-                return v is DBNull ? null : v;
-            }
-        }
+        internal OdbcCommand Command(string sql, params object[] args) => Sql.Command(Connection, tx, sql, args);
+
+        internal object Scalar(string sql, params object[] args) => Sql.Scalar(Connection, tx, sql, args);
 
         internal void Discard()
         {
@@ -176,8 +167,7 @@ namespace Soneta.Business
         {
             Events.Invoke();
             var written = new List<(Row row, bool inserted)>();
-            connection ??= Sql.Open(Login.Database.ConnectionString);
-            tx = connection.BeginTransaction();
+            tx = Connection.BeginTransaction();
             try
             {
                 foreach (Row r in Rows.ToList()) Write(r, written);
@@ -334,7 +324,7 @@ namespace Soneta.Business
 
         public string ServerVersion
         {
-            get { using (OdbcConnection c = Sql.Open(ConnectionString)) return (string)Sql.Scalar(c, "SELECT version()"); }
+            get { using (OdbcConnection c = Sql.Open(ConnectionString)) return (string)Sql.Scalar(c, null, "SELECT version()"); }
         }
 
         /// <summary>Logs in as an operator of the company, checked against its table Operatorzy.</summary>
@@ -342,7 +332,7 @@ namespace Soneta.Business
         {
             using (OdbcConnection c = Sql.Open(ConnectionString))
             {
-                object ok = Sql.Scalar(c, "SELECT CASE WHEN Haslo = md5(?) THEN 1 ELSE 0 END FROM Operatorzy WHERE Nazwa = ?",
+                object ok = Sql.Scalar(c, null, "SELECT CASE WHEN Haslo = md5(?) THEN 1 ELSE 0 END FROM Operatorzy WHERE Nazwa = ?",
                     password ?? "", operatorName ?? "");
                 if (ok == null)
                     throw new UnauthorizedAccessException($"Operator '{operatorName}' nie istnieje w firmie '{Name}'.");

@@ -161,9 +161,9 @@ namespace Soneta.Business
 
         public static OdbcParameter Param(object v, OdbcType t) => new OdbcParameter { OdbcType = t, Value = v ?? DBNull.Value };
 
-        public static object Scalar(OdbcConnection c, string sql, params object[] args)
+        public static object Scalar(OdbcConnection c, OdbcTransaction tx, string sql, params object[] args)
         {
-            using (OdbcCommand cmd = Command(c, null, sql, args))
+            using (OdbcCommand cmd = Command(c, tx, sql, args))
             {
                 object v = cmd.ExecuteScalar();
                 return v is DBNull ? null : v;
