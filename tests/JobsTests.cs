@@ -142,6 +142,8 @@ public class JobsTests
                 "(SELECT string_agg(e.kod || ' x ' || ilosc, ',') FROM elemkompletow JOIN towary e ON e.id = elemkompletow.towar WHERE komplet = t.id) " +
                 "FROM towary t JOIN jednostki j ON j.id = t.jednostka JOIN defstawekvat v ON v.id = t.definicjastawki WHERE t.kod = 'KOMPLET'"));
         Assert.Equal(10, Export(TOWAR, komplet).Status);
+        With("TOWARY_AKTUALIZUJ_DANE", "1", () => Assert.Equal(2, Export(TOWAR, komplet).Status));
+        Assert.Equal("ELEMENT x 3", Sql<string>(Enova, "SELECT string_agg(e.kod || ' x ' || ilosc, ',') FROM elemkompletow JOIN towary e ON e.id = elemkompletow.towar JOIN towary k ON k.id = komplet WHERE k.kod = 'KOMPLET'"));
     }
 
     [Fact]
@@ -186,7 +188,7 @@ public class JobsTests
             Export(ZAMOWIENIE, Zamowienie("ZAM/3", Kontrahent("ZAMAWIAJACY3"), Towar("ZAMTOWAR3"))).Info));
         int bezPozycji = Sql<int>(Gonet, "INSERT INTO zamhead (numerstr, idkontrahenta, idmagazynu) SELECT 'ZAM/4', id, 1 FROM kontrahent WHERE skrotnazwy = 'ZAMAWIAJACY3' RETURNING id");
         var r = Export((ZAMOWIENIE, Zamowienie("ZAM/5", Kontrahent("ZAMAWIAJACY5"), Towar("ZAMTOWAR5"), magazyn: 0)), (ZAMOWIENIE, bezPozycji), (ZAMOWIENIE, 999999), (KONTRAHENT, Kontrahent("PO_BLEDZIE")));
-        Assert.Equal(new[] { (3, "nieokreśolny magazyn lub kod magazynu!"), (3, "zamówienie nie ma pozycji!"), (3, "Object reference not set to an instance of an object.") }, r[..3].Select(x => (x.Status, x.Info)));
+        Assert.Equal(new[] { (3, "nieokreśolny magazyn lub kod magazynu!"), (3, "zamówienie nie ma pozycji!"), (3, "nieokreślone zamówienie!") }, r[..3].Select(x => (x.Status, x.Info)));
         Assert.Equal(2, r[3].Status);
 
         With("ZAMHEAD_BUFOR", "0", () => With("ZAMHEAD_NUMEROBCY_PREFIX", "GN-", () =>
@@ -222,6 +224,13 @@ public class JobsTests
             "pobieranie możliwe jest tylko dla zwykłych faktur (nie dla zaliczkowych i proform)!", "nie znaleziono dokumentu FV/999/2000 w systemie FK!",
             "id faktury w GoNet różni się od id faktury w systemie zewnętrznym!", "nieokreślona faktura!" }, r.Select(x => x.Info));
         Assert.All(r, x => Assert.Equal(3, x.Status));
+
+        var path = Path.Combine(Root, "faktury", numer.Replace('/', '_') + ".pdf");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "");
+        System.Diagnostics.Process.Start("chattr", new[] { "+i", path }).WaitForExit();
+        try { Assert.StartsWith($"w czasie pobierania pliku '{path}' wystąpił błąd (1): ", Export(FAKTURA, Faktura(numer, id)).Info); }
+        finally { System.Diagnostics.Process.Start("chattr", new[] { "-i", path }).WaitForExit(); }
     }
 
     [Fact]

@@ -716,6 +716,8 @@ namespace EnovaConnectorLib
                         // 8. towary powiązane
                         if (towarsx.Typ == TypTowaru.Komplet) // towarsx towar kompletny
                         {
+                            // Elements from an earlier export are replaced, not added to.
+                            foreach (ElementKompletu stary in towarsx.ElementyKompletu.ToArray()) stary.Delete();
                             foreach (Towarpowiazany tp in towar.TowaryPowiazane)
                             {
                                 if (tp.Towar is not null)
@@ -774,20 +776,20 @@ namespace EnovaConnectorLib
             // The step counter is included in the error log, so a failure can be traced to the
             // stage where it happened.
             s = 1;
-            // Any old file is removed first. If it still exists afterwards, the method gives up
-            // rather than writing over a file it cannot delete.
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-            if (File.Exists(path))
-            {
-                log = $"w czasie pobierania pliku '{path}' wystąpił błąd: nie można usunąć pliku";
-                return false;
-            }
-            s = 2;
             try
             {
+                // Any old file is removed first. If it still exists afterwards, the method gives up
+                // rather than writing over a file it cannot delete.
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+                if (File.Exists(path))
+                {
+                    log = $"w czasie pobierania pliku '{path}' wystąpił błąd: nie można usunąć pliku";
+                    return false;
+                }
+                s = 2;
                 using (Session session = this.login.CreateSession(false, false))
                 {
                     s = 3;
@@ -835,7 +837,7 @@ namespace EnovaConnectorLib
                         {
                             s = 61;
                             // zapis do pliku
-                            FileStream file = File.Create(path);
+                            using FileStream file = File.Create(path);
                             s = 62;
                             bytes.CopyTo(file);
                             s = 63;

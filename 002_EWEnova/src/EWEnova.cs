@@ -174,6 +174,8 @@ namespace EWEnova
         {
             err = "";
 
+            if (z == null) { err = $"nieokreślone zamówienie!"; return false; }
+
             if (!(SprawdzKontrahenta(z.Kontrahent, out err)))
                 return false;
 

@@ -15,6 +15,10 @@ namespace Soneta.Business
         public int ID { get; internal set; }
         internal Session Session;
         internal object[] Stored;   // column values as last read or written; null for a new row
+        internal bool Deleted;
+
+        /// <summary>Marks the row to be deleted from its table when the session is saved.</summary>
+        public void Delete() => Deleted = true;
 
         /// <summary>Work of the session's pending events (document totals).</summary>
         internal virtual void OnEvents() { }
@@ -159,7 +163,7 @@ namespace Soneta.Business
         {
             if (parent.ID > 0) Query(typeof(T), column + " = ?", parent.ID);
             Column c = Mapping.Column(typeof(T), column);
-            return Rows.OfType<T>().Where(r => c.Value(r) == parent).ToList();
+            return Rows.OfType<T>().Where(r => !r.Deleted && c.Value(r) == parent).ToList();
         }
 
         /// <summary>Runs the pending events, then writes new and changed rows in one database transaction.</summary>
@@ -193,6 +197,13 @@ namespace Soneta.Business
         {
             Type t = r.GetType();
             string table = Mapping.TableOf(t);
+            if (r.Deleted)
+            {
+                if (r.ID > 0) using (OdbcCommand c = Command($"DELETE FROM {table} WHERE ID = ?", r.ID)) c.ExecuteNonQuery();
+                byId.Remove((table, r.ID));
+                Rows.Remove(r);
+                return;
+            }
             Column[] cols = Mapping.Columns(t);
             foreach (Column c in cols)
                 if (c.Ref != null && c.Value(r) is Row x && x.ID == 0 && x.Session == this) Write(x, written);

@@ -1,6 +1,7 @@
 // Stand-in for the enova365 API (Soneta.Towary, Soneta.Core, Soneta.Magazyny): products with their
 // prices and kit elements, units, price definitions, VAT rates and warehouses.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Soneta.Business;
 using Soneta.Core;
@@ -114,6 +115,7 @@ namespace Soneta.Towary
         public JednostkaMiary Jednostka { get; set; }
         public DefinicjaStawkiVat DefinicjaStawki { get; set; }
         public CenyTowaru Ceny { get; }
+        public IEnumerable<ElementKompletu> ElementyKompletu => Session.Children<ElementKompletu>(this, "komplet");
 
         public bool IsReadOnlyKod() => false;
         public bool IsReadOnlyNazwa() => false;
@@ -131,10 +133,6 @@ namespace Soneta.Towary
         public Towar Komplet { get; private set; }
         public Towar Towar { get; set; }
         public Quantity Ilosc { get; set; }
-
-        /// <summary>A kit holds a product once: a new element of a product already in the kit replaces the stored one.</summary>
-        internal override void BeforeInsert() => ID = Convert.ToInt32(Session.Scalar(
-            "SELECT MIN(ID) FROM ElemKompletow WHERE Komplet = ? AND Towar = ?", Komplet?.ID ?? 0, Towar?.ID ?? 0) ?? 0);
     }
 }
 
