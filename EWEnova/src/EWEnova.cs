@@ -98,27 +98,27 @@ namespace EWEnova
 
         #endregion
 
-        #region Gomtov
+        #region Towar
 
         public override bool SprawdzTowar(Towar t, out string err)
         {
             err = "";
 
             if (t == null) { err = $"nieokreślony towar!"; return false; }
-            var gonetut = $"'{t.Skrotnazwy}' gonet://42/{t.Id}";
+            var towarGoNet = $"'{t.Skrotnazwy}' gonet://42/{t.Id}";
             // Presence is checked before existence, so that an empty unit or VAT name gets its own
             // message asking for the data to be filled in.
-            if (string.IsNullOrEmpty(t.Jednostka?.Nazwa)) { err = $"brak jednostki miary dla towaru " + gonetut + ", uzupełnij jednostkę i ponów eksport!"; return false; }
-            if (string.IsNullOrEmpty(t.VAT?.Nazwa)) { err = $"brak stawki VAT dla towaru " + gonetut + ", uzupełnij stawkę i ponów eksport!"; return false; }
+            if (string.IsNullOrEmpty(t.Jednostka?.Nazwa)) { err = $"brak jednostki miary dla towaru " + towarGoNet + ", uzupełnij jednostkę i ponów eksport!"; return false; }
+            if (string.IsNullOrEmpty(t.VAT?.Nazwa)) { err = $"brak stawki VAT dla towaru " + towarGoNet + ", uzupełnij stawkę i ponów eksport!"; return false; }
 
             if (!Enova.IstniejeJednostkaMiary(t.Jednostka?.Nazwa))
             {
-                err = $"nieprawidłowa jednostka miary '{t.Jednostka?.Nazwa}' dla towaru {gonetut}, załóż jednostkę w {SystemOut} i ponów eksport!";
+                err = $"nieprawidłowa jednostka miary '{t.Jednostka?.Nazwa}' dla towaru {towarGoNet}, załóż jednostkę w {SystemOut} i ponów eksport!";
                 return false;
             }
             if (!Enova.IstniejeStawkaVAT(t.VAT?.Nazwa))
             {
-                err = $"nieprawidłowa stawka VAT '{t.VAT?.Nazwa}' dla towaru {gonetut}, załóż stawkę w {SystemOut} i ponów eksport!";
+                err = $"nieprawidłowa stawka VAT '{t.VAT?.Nazwa}' dla towaru {towarGoNet}, załóż stawkę w {SystemOut} i ponów eksport!";
                 return false;
             }
 
@@ -133,9 +133,8 @@ namespace EWEnova
             // for products whose code differs in the target system.
             if (id <= 0 && t.Impeksp?.Length > 0)
             { 
-                // The literal 11 here must stay equal to IdSystemOut, because only the saved
-                // mapping for this target system and source version is used.
-                var imp = Array.Find(t.Impeksp, i => i.Idsystemout == 11 && i.Wersjazrodla == Ekspkonf.Wersjazrodla);                
+                // Only the saved mapping for this target system and source version is used.
+                var imp = Array.Find(t.Impeksp, i => i.Idsystemout == IdSystemOut && i.Wersjazrodla == Ekspkonf.Wersjazrodla);                
                 // A missing mapping or an Idout that does not parse both give -1, so the method
                 // then reports that the product does not exist.
                 id = imp?.Idout.ToIntDef(-1) ?? -1;
@@ -395,7 +394,7 @@ namespace EWEnova
         #region EksportParams
 
         /// <summary>
-        /// sprawa czy można wykonać eksport i połączenia
+        /// sprawdza, czy można wykonać eksport i połączenia
         /// </summary>
         public bool SprawdzParametryEksportu(out string err)
         {

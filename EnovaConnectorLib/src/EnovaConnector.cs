@@ -64,24 +64,24 @@ namespace EnovaConnectorLib
         {
             Assembly result = null;
 
-            string objExecutingAssemblies;
-            string dllName;
+            string assemblyName;
+            string assemblyFolder;
 
-            objExecutingAssemblies = new AssemblyName(args.Name).Name;
+            assemblyName = new AssemblyName(args.Name).Name;
 
-            if (objExecutingAssemblies.EndsWith(".resources"))
+            if (assemblyName.EndsWith(".resources"))
             {
                 return null;
             }
 
-            L?.Debug("Wczytanie zestawu " + objExecutingAssemblies + " ...");
+            L?.Debug("Wczytanie zestawu " + assemblyName + " ...");
 
-            dllName = Utils.IO.IncludeTrailingBackslash(Ekspkonf.Sciezka);
+            assemblyFolder = Utils.IO.IncludeTrailingBackslash(Ekspkonf.Sciezka);
 
-            if (File.Exists(dllName + objExecutingAssemblies + ".dll"))
+            if (File.Exists(assemblyFolder + assemblyName + ".dll"))
             {
-                L?.Debug(" - ładowanie z " + dllName + objExecutingAssemblies + ".dll ...");
-                result = Assembly.LoadFrom(dllName + objExecutingAssemblies + ".dll");
+                L?.Debug(" - ładowanie z " + assemblyFolder + assemblyName + ".dll ...");
+                result = Assembly.LoadFrom(assemblyFolder + assemblyName + ".dll");
                 L?.Debug(" - wczytywanie zakończono powodzeniem");
 
                 return result;
@@ -314,9 +314,9 @@ namespace EnovaConnectorLib
                             {
                                 if (Ekspkonf.GetParam("KONTRAHENT_EKSPORTUJ_WWW", "") == "1")
                                 {
-                                    View<AdresWWW> v5 = k.AdresyWWW.CreateView();
-                                    v5.Condition &= new FieldCondition.Equal("Adres", (kontrahent.Www ?? "").StartsWith("http") ? kontrahent.Www : "http://" + kontrahent.Www);
-                                    if (v5.Count == 0)
+                                    View<AdresWWW> adresyWWW = k.AdresyWWW.CreateView();
+                                    adresyWWW.Condition &= new FieldCondition.Equal("Adres", (kontrahent.Www ?? "").StartsWith("http") ? kontrahent.Www : "http://" + kontrahent.Www);
+                                    if (adresyWWW.Count == 0)
                                         k.Kontakt.WWW = kontrahent.Www ?? "";
                                 }
                             }
@@ -431,18 +431,18 @@ namespace EnovaConnectorLib
                             // leaves the current price list as it is.
                             if (i >= 0)
                             {
-                                int x2 = 0;
+                                int idCennika = 0;
                                 switch (i)
                                 {
-                                    case 0: x2 = Konfimport.IdCennikaDetal(); break;
-                                    case 1: x2 = Konfimport.IdCennikaA(); break;
-                                    case 2: x2 = Konfimport.IdCennikaB(); break;
-                                    case 3: x2 = Konfimport.IdCennikaC(); break;
-                                    case 4: x2 = Konfimport.IdCennikaD(); break;
-                                    case 5: x2 = Konfimport.IdCennikaZakup(); break;
+                                    case 0: idCennika = Konfimport.IdCennikaDetal(); break;
+                                    case 1: idCennika = Konfimport.IdCennikaA(); break;
+                                    case 2: idCennika = Konfimport.IdCennikaB(); break;
+                                    case 3: idCennika = Konfimport.IdCennikaC(); break;
+                                    case 4: idCennika = Konfimport.IdCennikaD(); break;
+                                    case 5: idCennika = Konfimport.IdCennikaZakup(); break;
                                 };
-                                if (x2 > 0)
-                                    k.CenaTowaru = (Row)TowaryModule.GetInstance(session).DefinicjeCen[x2];
+                                if (idCennika > 0)
+                                    k.CenaTowaru = (Row)TowaryModule.GetInstance(session).DefinicjeCen[idCennika];
                             }
                         }
                         else if (errorLog)
@@ -525,7 +525,7 @@ namespace EnovaConnectorLib
             }
             try
             {
-                Soneta.Towary.Towar towarsx;
+                Soneta.Towary.Towar towarEnova;
 
                 using (Session session = this.login.CreateSession(false, false))
                 {
@@ -535,25 +535,25 @@ namespace EnovaConnectorLib
                         // customers.
                         if (IstniejeTowar(towar.Skrotnazwy))
                         {
-                            towarsx = (Soneta.Towary.Towar)TowaryModule.GetInstance(session).Towary.FindRow($"#{GetIdTowaru(towar.Skrotnazwy)}");
+                            towarEnova = (Soneta.Towary.Towar)TowaryModule.GetInstance(session).Towary.FindRow($"#{GetIdTowaru(towar.Skrotnazwy)}");
                         }
                         else
                         {
-                            towarsx = new Soneta.Towary.Towar();
-                            TowaryModule.GetInstance(session).Towary.AddRow(towarsx);
+                            towarEnova = new Soneta.Towary.Towar();
+                            TowaryModule.GetInstance(session).Towary.AddRow(towarEnova);
                         }
                         
                         //kody towaru
-                        if (!towarsx.IsReadOnlyKod())
+                        if (!towarEnova.IsReadOnlyKod())
                         {
                             if ((towar.Skrotnazwy??"").Trim().Equals(""))
                             {
-                                towarsx.Kod = "?";
+                                towarEnova.Kod = "?";
                             }
                             else
                             {
                                 // Unlike the name, the code is not cut to any length here.
-                                towarsx.Kod = towar.Skrotnazwy;
+                                towarEnova.Kod = towar.Skrotnazwy;
                             }
                         }
                         else if (errorLog)
@@ -563,15 +563,15 @@ namespace EnovaConnectorLib
                         }
 
                         //pełna nazwa towaru
-                        if (!towarsx.IsReadOnlyNazwa())
+                        if (!towarEnova.IsReadOnlyNazwa())
                         {
                             if ((towar.Nazwa??"").Trim().Equals(""))
                             {
-                                towarsx.Nazwa = towarsx.Kod;
+                                towarEnova.Nazwa = towarEnova.Kod;
                             }
                             else
                             {
-                                towarsx.Nazwa = (towar.Nazwa ?? "").Left(200);
+                                towarEnova.Nazwa = (towar.Nazwa ?? "").Left(200);
                             }
                         }
                         else if (errorLog)
@@ -581,28 +581,28 @@ namespace EnovaConnectorLib
                         }
 
                         //numer katalogowy
-                        towarsx.NumerKatalogowy = towar.Kodtowaru;
+                        towarEnova.NumerKatalogowy = towar.Kodtowaru;
 
                         //kod SWW
-                        towarsx.SWW = towar.Sww.Left(20);
+                        towarEnova.SWW = towar.Sww.Left(20);
 
                         //kod ean towaru
-                        towarsx.EAN = towar.Kod;
+                        towarEnova.EAN = towar.Kod;
 
                         //masa
-                        if (!towarsx.IsReadOnlyMasaBrutto())
+                        if (!towarEnova.IsReadOnlyMasaBrutto())
                         {
                             // Masses are always stored in kilograms and dimensions in metres, so
                             // the source values must already be in those units.
-                            towarsx.MasaBrutto = new Soneta.Towary.Quantity((Double)towar.Masa, "kg");
+                            towarEnova.MasaBrutto = new Soneta.Towary.Quantity((Double)towar.Masa, "kg");
                         }
 
                         //wymiary
-                        if (!towarsx.Wymiary.IsReadOnly())
+                        if (!towarEnova.Wymiary.IsReadOnly())
                         {
-                            towarsx.Wymiary.Dlugosc = new Soneta.Towary.Quantity((Double)towar.Dlugosc, "m");
-                            towarsx.Wymiary.Szerokosc = new Soneta.Towary.Quantity((Double)towar.Szerokosc, "m");
-                            towarsx.Wymiary.Wysokosc = new Soneta.Towary.Quantity((Double)towar.Wysokosc, "m");
+                            towarEnova.Wymiary.Dlugosc = new Soneta.Towary.Quantity((Double)towar.Dlugosc, "m");
+                            towarEnova.Wymiary.Szerokosc = new Soneta.Towary.Quantity((Double)towar.Szerokosc, "m");
+                            towarEnova.Wymiary.Wysokosc = new Soneta.Towary.Quantity((Double)towar.Wysokosc, "m");
                         }
                         else if (errorLog)
                         {
@@ -613,28 +613,28 @@ namespace EnovaConnectorLib
                         // The product description only receives the modifier when this setting is
                         // 0.
                         if (Konfimport.OpisTowaruDo() == 0)
-                            towarsx.Opis = towar.Modyfikator;
+                            towarEnova.Opis = towar.Modyfikator;
 
                         // rodzaj towaru
-                        if (!towarsx.IsReadOnlyTyp())
+                        if (!towarEnova.IsReadOnlyTyp())
                         {
                             switch (towar.Idrodzaj)
                             {
                                 case 0: //towar rzeczowy
-                                    towarsx.Typ = TypTowaru.Towar;
+                                    towarEnova.Typ = TypTowaru.Towar;
                                     break;
 
                                 case 1: //usługa
-                                    towarsx.Typ = TypTowaru.Usługa;
+                                    towarEnova.Typ = TypTowaru.Usługa;
                                     break;
 
                                 case 2: //towar kompletny
-                                    towarsx.Typ = TypTowaru.Komplet;
+                                    towarEnova.Typ = TypTowaru.Komplet;
                                     break;
 
                                 // Any unknown product type is exported as a service.
                                 default:
-                                    towarsx.Typ = TypTowaru.Usługa;
+                                    towarEnova.Typ = TypTowaru.Usługa;
                                     break;
                             }
                         }
@@ -647,11 +647,11 @@ namespace EnovaConnectorLib
 
 
                         // jednostka
-                        if (!towarsx.IsReadOnlyJednostka())
+                        if (!towarEnova.IsReadOnlyJednostka())
                         {
                             // The unit is looked up with dots removed, matching
                             // IstniejeJednostkaMiary. A null unit gives a null key.
-                            towarsx.Jednostka = TowaryModule.GetInstance(session).Jednostki.WgKodu[towar.Jednostka?.Nazwa.Replace(".", "")];
+                            towarEnova.Jednostka = TowaryModule.GetInstance(session).Jednostki.WgKodu[towar.Jednostka?.Nazwa.Replace(".", "")];
                         }
                         else if (errorLog)
                         {
@@ -661,11 +661,11 @@ namespace EnovaConnectorLib
 
 
                         // 1. ceny towaru
-                        towarsx.DefinicjaStawki = CoreModule.GetInstance(session).DefStawekVat.WgKodu[towar.VAT?.Nazwa] ?? towarsx.DefinicjaStawki;
+                        towarEnova.DefinicjaStawki = CoreModule.GetInstance(session).DefStawekVat.WgKodu[towar.VAT?.Nazwa] ?? towarEnova.DefinicjaStawki;
                         // 2. cena detaliczna
                         if (Konfimport.IdCennikaDetal() > 0)
                         {
-                            ICena c = towarsx.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaDetal()]];
+                            ICena c = towarEnova.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaDetal()]];
                             if (c is not null)
                             {
                                 c.Netto = new DoubleCy(towar.Cena0);
@@ -674,7 +674,7 @@ namespace EnovaConnectorLib
                         // 3. cena A
                         if (Konfimport.IdCennikaA() > 0)
                         {
-                            ICena c = towarsx.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaA()]];
+                            ICena c = towarEnova.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaA()]];
                             if (c is not null)
                             {
                                 c.Netto = new DoubleCy(towar.Cena1);
@@ -683,7 +683,7 @@ namespace EnovaConnectorLib
                         // 4. cena B
                         if (Konfimport.IdCennikaB() > 0)
                         {
-                            ICena c = towarsx.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaB()]];
+                            ICena c = towarEnova.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaB()]];
                             if (c is not null)
                             {
                                 c.Netto = new DoubleCy(towar.Cena2);
@@ -693,7 +693,7 @@ namespace EnovaConnectorLib
                         // 5. cena C
                         if (Konfimport.IdCennikaC() > 0)
                         {
-                            ICena c = towarsx.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaC()]];
+                            ICena c = towarEnova.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaC()]];
                             if (c is not null)
                             {
                                 c.Netto = new DoubleCy(towar.Cena3);
@@ -703,7 +703,7 @@ namespace EnovaConnectorLib
                         // 6. cena D
                         if (Konfimport.IdCennikaD() > 0)
                         {
-                            ICena c = towarsx.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaD()]];
+                            ICena c = towarEnova.Ceny[TowaryModule.GetInstance(session).DefinicjeCen[Konfimport.IdCennikaD()]];
                             if (c is not null)
                             {
                                 // Only price list D carries its own currency, which falls back to
@@ -714,10 +714,10 @@ namespace EnovaConnectorLib
 
 
                         // 8. towary powiązane
-                        if (towarsx.Typ == TypTowaru.Komplet) // towarsx towar kompletny
+                        if (towarEnova.Typ == TypTowaru.Komplet) // towar kompletny
                         {
                             // Elements from an earlier export are replaced, not added to.
-                            foreach (ElementKompletu stary in towarsx.ElementyKompletu.ToArray()) stary.Delete();
+                            foreach (ElementKompletu stary in towarEnova.ElementyKompletu.ToArray()) stary.Delete();
                             foreach (Towarpowiazany tp in towar.TowaryPowiazane)
                             {
                                 if (tp.Towar is not null)
@@ -727,7 +727,7 @@ namespace EnovaConnectorLib
                                     // whole export. The transaction is then never committed.
                                     if (itp > 0)
                                     {
-                                        ElementKompletu ek = new ElementKompletu(towarsx);
+                                        ElementKompletu ek = new ElementKompletu(towarEnova);
                                         TowaryModule.GetInstance(session).ElemKompletow.AddRow(ek);
                                         ek.Towar = (Soneta.Towary.Towar)TowaryModule.GetInstance(session).Towary.FindRow($"#{itp}");
                                         ek.Ilosc = new Soneta.Towary.Quantity((Double)tp.Ilosc);
@@ -749,8 +749,8 @@ namespace EnovaConnectorLib
                         transaction.Commit();
                     }
                     session.Save();
-                    exxid = towarsx.ID;
-                    exxkod = towarsx.Kod;
+                    exxid = towarEnova.ID;
+                    exxkod = towarEnova.Kod;
                     log = $"wyeksportowano '{towar.Skrotnazwy}', id w {SystemOut}: {exxid}";
                     return true;
                 }
@@ -1070,14 +1070,14 @@ namespace EnovaConnectorLib
                             throw new InvalidOperationException("Nieznaleziony kontrahent o kodzie BK.");
                         }
                         dh.Kontrahent = contr;
-                        Soneta.Towary.Towar towarsx = TowaryModule.GetInstance(session).Towary.WgKodu["TRANSPORT"] as Soneta.Towary.Towar;
+                        Soneta.Towary.Towar towarEnova = TowaryModule.GetInstance(session).Towary.WgKodu["TRANSPORT"] as Soneta.Towary.Towar;
                         // The transport item is added only when a product coded "TRANSPORT"
                         // exists. It has quantity 1, price 100 EUR and the "0%" VAT rate.
-                        if (towarsx is not null)
+                        if (towarEnova is not null)
                         {
                             PozycjaDokHandlowego pdh = new PozycjaDokHandlowego(dh);
                             HandelModule.GetInstance(session).PozycjeDokHan.AddRow(pdh);
-                            pdh.Towar = towarsx;
+                            pdh.Towar = towarEnova;
                             pdh.Ilosc = new Soneta.Towary.Quantity(1, (string)null);
                             pdh.Cena = new DoubleCy(100, "EUR");
                             if (!pdh.IsReadOnlyDefinicjaStawki())
