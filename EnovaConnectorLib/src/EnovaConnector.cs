@@ -155,7 +155,7 @@ namespace EnovaConnectorLib
                         // duplicates.
                         if (IstniejeKontrahent(kontrahent.Skrotnazwy))
                         {
-                            k = (Soneta.CRM.Kontrahent)CRMModule.GetInstance(session).Kontrahenci.FindRow($"#{GetIdKontrahenta(kontrahent.Skrotnazwy)}");
+                            k = CRMModule.GetInstance(session).Kontrahenci.FindRow($"#{GetIdKontrahenta(kontrahent.Skrotnazwy)}");
                         }
                         else
                         {
@@ -442,7 +442,7 @@ namespace EnovaConnectorLib
                                     case 5: idCennika = Konfimport.IdCennikaZakup(); break;
                                 };
                                 if (idCennika > 0)
-                                    k.CenaTowaru = (Row)TowaryModule.GetInstance(session).DefinicjeCen[idCennika];
+                                    k.CenaTowaru = TowaryModule.GetInstance(session).DefinicjeCen[idCennika];
                             }
                         }
                         else if (errorLog)
@@ -535,7 +535,7 @@ namespace EnovaConnectorLib
                         // customers.
                         if (IstniejeTowar(towar.Skrotnazwy))
                         {
-                            towarEnova = (Soneta.Towary.Towar)TowaryModule.GetInstance(session).Towary.FindRow($"#{GetIdTowaru(towar.Skrotnazwy)}");
+                            towarEnova = TowaryModule.GetInstance(session).Towary.FindRow($"#{GetIdTowaru(towar.Skrotnazwy)}");
                         }
                         else
                         {
@@ -594,15 +594,15 @@ namespace EnovaConnectorLib
                         {
                             // Masses are always stored in kilograms and dimensions in metres, so
                             // the source values must already be in those units.
-                            towarEnova.MasaBrutto = new Soneta.Towary.Quantity((Double)towar.Masa, "kg");
+                            towarEnova.MasaBrutto = new Soneta.Towary.Quantity(towar.Masa, "kg");
                         }
 
                         //wymiary
                         if (!towarEnova.Wymiary.IsReadOnly())
                         {
-                            towarEnova.Wymiary.Dlugosc = new Soneta.Towary.Quantity((Double)towar.Dlugosc, "m");
-                            towarEnova.Wymiary.Szerokosc = new Soneta.Towary.Quantity((Double)towar.Szerokosc, "m");
-                            towarEnova.Wymiary.Wysokosc = new Soneta.Towary.Quantity((Double)towar.Wysokosc, "m");
+                            towarEnova.Wymiary.Dlugosc = new Soneta.Towary.Quantity(towar.Dlugosc, "m");
+                            towarEnova.Wymiary.Szerokosc = new Soneta.Towary.Quantity(towar.Szerokosc, "m");
+                            towarEnova.Wymiary.Wysokosc = new Soneta.Towary.Quantity(towar.Wysokosc, "m");
                         }
                         else if (errorLog)
                         {
@@ -729,8 +729,8 @@ namespace EnovaConnectorLib
                                     {
                                         ElementKompletu ek = new ElementKompletu(towarEnova);
                                         TowaryModule.GetInstance(session).ElemKompletow.AddRow(ek);
-                                        ek.Towar = (Soneta.Towary.Towar)TowaryModule.GetInstance(session).Towary.FindRow($"#{itp}");
-                                        ek.Ilosc = new Soneta.Towary.Quantity((Double)tp.Ilosc);
+                                        ek.Towar = TowaryModule.GetInstance(session).Towary.FindRow($"#{itp}");
+                                        ek.Ilosc = new Soneta.Towary.Quantity(tp.Ilosc);
                                     }
                                     else
                                     {
@@ -797,10 +797,6 @@ namespace EnovaConnectorLib
                     {
                         s = 4;
                         Context cx = Context.Empty.Clone(session);
-                        if (cx.Login is not null)
-                        {
-                            var storageProvider = cx.Login.StorageProvider;
-                        }
                         // The invoice is found by its full document number. If there is no match,
                         // "błąd 0" is reported.
                         Soneta.Handel.DokumentHandlowy dh = HandelModule.GetInstance(session).DokHandlowe.NumerWgNumeruDokumentu[f.Numer_str];
@@ -877,7 +873,6 @@ namespace EnovaConnectorLib
                     CRMModule cm = CRMModule.GetInstance(session);
                     KasaModule km = KasaModule.GetInstance(session);
                     CoreModule coreModule = CoreModule.GetInstance(session);
-                    WalutyModule wm = WalutyModule.GetInstance(session);
 
                     using (ITransaction transaction = session.Logout(true))
                     {
@@ -964,7 +959,7 @@ namespace EnovaConnectorLib
                             }
                             // The unit is taken from the product's unit name with dots removed,
                             // the same rule used for products.
-                            p.Ilosc = new Soneta.Towary.Quantity((Double)(zz.Ilosc), zz.Towar.Jednostka.Nazwa.Replace(".", ""));
+                            p.Ilosc = new Soneta.Towary.Quantity(zz.Ilosc, zz.Towar.Jednostka.Nazwa.Replace(".", ""));
                             // Price and discount are skipped when the document definition has zero
                             // prices, so the definition decides whether values are sent.
                             if (!p.IsReadOnlyCena() && !d.Definicja.CenaWartosc0)
@@ -995,7 +990,7 @@ namespace EnovaConnectorLib
                         session.Events.Invoke();
 
                         // 5. Płatność dokumentu
-                        var naleznosc = (Naleznosc)d.Platnosci.GetNext();
+                        var naleznosc = d.Platnosci.GetNext();
                         // A receivable is created only when the definition expects a payment
                         // direction and none has been generated.
                         if (naleznosc is null && d.Definicja.KierunekPlatnosci != KierunekPlatnosci.Brak)
@@ -1006,7 +1001,7 @@ namespace EnovaConnectorLib
                         if (naleznosc is not null)
                         {
                             naleznosc.TerminDni = z.Terminplatnosci;
-                            naleznosc.SposobZaplaty = (km.SposobyZaplaty.WgNazwy[FieldValues.IDFORMYPLATNOSCI.NAME(z.Idformyplatnosci)]);
+                            naleznosc.SposobZaplaty = km.SposobyZaplaty.WgNazwy[FieldValues.IDFORMYPLATNOSCI.NAME(z.Idformyplatnosci)];
                             // The payment amount is taken from the gross amount after the
                             // recalculation.
                             naleznosc.Kwota = d.BruttoCy;
@@ -1064,13 +1059,13 @@ namespace EnovaConnectorLib
                         dh.Definicja = HandelModule.GetInstance(session).DefDokHandlowych.ZamówienieOdbiorcy;
                         dh.Magazyn = MagazynyModule.GetInstance(session).Magazyny.Firma;
                         HandelModule.GetInstance(session).DokHandlowe.AddRow(dh);
-                        Soneta.CRM.Kontrahent contr = CRMModule.GetInstance(session).Kontrahenci.WgKodu["BK"] as Soneta.CRM.Kontrahent;
+                        Soneta.CRM.Kontrahent contr = CRMModule.GetInstance(session).Kontrahenci.WgKodu["BK"];
                         if (contr is null)
                         {
                             throw new InvalidOperationException("Nieznaleziony kontrahent o kodzie BK.");
                         }
                         dh.Kontrahent = contr;
-                        Soneta.Towary.Towar towarEnova = TowaryModule.GetInstance(session).Towary.WgKodu["TRANSPORT"] as Soneta.Towary.Towar;
+                        Soneta.Towary.Towar towarEnova = TowaryModule.GetInstance(session).Towary.WgKodu["TRANSPORT"];
                         // The transport item is added only when a product coded "TRANSPORT"
                         // exists. It has quantity 1, price 100 EUR and the "0%" VAT rate.
                         if (towarEnova is not null)

@@ -269,12 +269,11 @@ namespace Soneta.Business
     {
         readonly List<object> items = new List<object>();
         public static Context Empty { get; } = new Context();
-        public Login Login { get; private set; }
         public Session Session { get; private set; }
 
         public Context Clone(Session session)
         {
-            var c = new Context { Session = session, Login = session?.Login ?? Login };
+            var c = new Context { Session = session };
             c.items.AddRange(items);
             return c;
         }
@@ -362,7 +361,6 @@ namespace Soneta.Business
         internal Login(Database database) => Database = database;
 
         public Database Database { get; }
-        public string StorageProvider => "PostgreSQL (ODBC)";
 
         public Session CreateSession(bool readOnly, bool config) =>
             disposed ? throw new ObjectDisposedException(nameof(Login), "Operator został wylogowany.") : new Session(this);
