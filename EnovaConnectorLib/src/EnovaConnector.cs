@@ -440,7 +440,7 @@ namespace EnovaConnectorLib
                                     case 3: idCennika = Konfimport.IdCennikaC(); break;
                                     case 4: idCennika = Konfimport.IdCennikaD(); break;
                                     case 5: idCennika = Konfimport.IdCennikaZakup(); break;
-                                };
+                                }
                                 if (idCennika > 0)
                                     k.CenaTowaru = TowaryModule.GetInstance(session).DefinicjeCen[idCennika];
                             }
