@@ -92,7 +92,7 @@ namespace Soneta.CRM
         public SposobZaplaty SposobZaplaty { get; set; }
         public int Termin { get; set; }
         public Percent RabatTowaru { get; set; }
-        [Col(Ref = typeof(Soneta.Towary.DefinicjaCeny))] public Row CenaTowaru { get; set; }
+        public Soneta.Towary.DefinicjaCeny CenaTowaru { get; set; }
 
         public bool IsReadOnlyKod() => false;
         public bool IsReadOnlyNazwaFormatowana() => false;

@@ -22,12 +22,11 @@ namespace Soneta.Business
         public string Name { get; }
     }
 
-    /// <summary>A column's own name (no prefix), or the row type that a property of type Row holds.</summary>
+    /// <summary>A column's own name (no prefix).</summary>
     [AttributeUsage(AttributeTargets.Property)]
     internal sealed class ColAttribute : Attribute
     {
         public string Name { get; set; }
-        public Type Ref { get; set; }
     }
 
     internal sealed class Column
@@ -120,7 +119,7 @@ namespace Soneta.Business
                     if (holder == null && typeof(Record).IsAssignableFrom(pt)) Add(pt, p, name + "_", list);
                     continue;
                 }
-                Type r = a?.Ref ?? (typeof(Row).IsAssignableFrom(pt) ? pt : null);
+                Type r = typeof(Row).IsAssignableFrom(pt) ? pt : null;
                 list.Add(new Column
                 {
                     Name = name, Holder = holder, Prop = p, Ref = r,
